@@ -8,8 +8,8 @@ dotnet build -v q -nologo || exit 1
 hash=$(sha256sum obj/Debug/net48/payload.zip | cut -d' ' -f1)
 check() { if eval "$2"; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAILED: $1"; fi; }
 fresh() { export XDG_DATA_HOME=$(mktemp -d -p "$tmp"); }
-# start <folder> [exe]: runs the exe from that folder; its output goes to $out, its exit code to $code.
-start() { out=$(cd "$1" && mono "${2:-$exe}" 2>&1); code=$?; }
+# start <folder>: runs the exe from that folder; its output goes to $out, its exit code to $code.
+start() { out=$(cd "$1" && mono "$exe" 2>&1); code=$?; }
 # start_with_box <folder> [exe]: the same, and dismisses the error box; $error is ultimo-error-exe.txt.
 start_with_box() {
   (cd "$1" && mono "${2:-$exe}" > /dev/null 2>&1) & pid=$!
@@ -19,7 +19,7 @@ start_with_box() {
 }
 
 fresh; start stubs
-versions=$XDG_DATA_HOME/ObleLio/versions script=$XDG_DATA_HOME/ObleLio/versions/$hash/ObleLio-Launcher/Arranque.ps1
+versions=$XDG_DATA_HOME/ObleLio/versions script=$versions/$hash/ObleLio-Launcher/Arranque.ps1
 check "first start unpacks the bundle and runs Arranque.ps1" \
   '[ $code = 0 ] && [[ $out == *"versions/$hash/ObleLio-Launcher"* ]] && cmp -s "$script" payload/ObleLio-Launcher/Arranque.ps1 && [ "$(ls -A "$versions")" = "$hash" ]'
 
